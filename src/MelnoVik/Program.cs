@@ -110,6 +110,8 @@ internal sealed class WatchPartyPanelForm : Form
         split.Panel1.Controls.Add(top);
         split.Panel2.Controls.Add(_adminTabs);
         Controls.Add(split);
+        // Set again once the container has its real size; in the initializer it is clamped.
+        split.SplitterDistance = 310;
 
         // Prefills the email box with the configured owner name. The password box stays empty.
         _ownerUser.Text = AppConfig.OwnerUser;
@@ -476,6 +478,7 @@ internal sealed class WatchPartyPanelForm : Form
         var card = new Panel
         {
             Width = width,
+            MinimumSize = new Size(width, 0),
             AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink,
             Padding = new Padding(16),
@@ -515,11 +518,14 @@ internal sealed class WatchPartyPanelForm : Form
         try
         {
             // UseShellExecute must be true for a URL to open in the default browser. With false,
-            // Process.Start would try to run the URL as an executable and throw.
+            // Process.Start would try to run the URL as an executable and throw. Mono's shell
+            // execute on Linux fails for a URL, so there it goes to xdg-open, quoted to keep '#'.
+            var unix = Environment.OSVersion.Platform == PlatformID.Unix;
             Process.Start(new ProcessStartInfo
             {
-                FileName = url,
-                UseShellExecute = true
+                FileName = unix ? "xdg-open" : url,
+                Arguments = unix ? $"\"{url}\"" : string.Empty,
+                UseShellExecute = !unix
             });
         }
         catch (Exception ex)
