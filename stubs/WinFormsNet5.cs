@@ -25,7 +25,6 @@ internal static class WinFormsNet5Extensions
     {
         public string PlaceholderText
         {
-            get => Placeholders.TryGetValue(box, out var hint) ? hint.Text : string.Empty;
             set
             {
                 if (!Placeholders.TryGetValue(box, out var hint))
