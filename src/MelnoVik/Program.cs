@@ -38,6 +38,7 @@ internal static class AppConfig
 internal sealed class WatchPartyPanelForm : Form
 {
     private bool _isOwner;
+    private int _tabsBuild;
 
     private readonly TextBox _roomCode = new()
     {
@@ -189,10 +190,10 @@ internal sealed class WatchPartyPanelForm : Form
             if (_roomCode.Text != normalized)
             {
                 _roomCode.Text = normalized;
+                // Rewriting Text moves the caret to the start, so it is put back at the end to let
+                // typing continue.
+                _roomCode.SelectionStart = _roomCode.Text.Length;
             }
-            // Rewriting Text moves the caret to the start, so it is put back at the end to let
-            // typing continue.
-            _roomCode.SelectionStart = _roomCode.Text.Length;
         };
 
         roomRow.Controls.Add(new Label
@@ -299,7 +300,8 @@ internal sealed class WatchPartyPanelForm : Form
         {
             _adminTabs.Visible = false;
             // Clearing the pages lets the next sign-in build fresh tabs instead of reusing the old
-            // ones.
+            // ones. Each is disposed first, which releases its browser.
+            _adminTabs.TabPages.Cast<TabPage>().ToList().ForEach(page => page.Dispose());
             _adminTabs.TabPages.Clear();
             _adminActions.Controls.Add(new Label
             {
@@ -337,7 +339,10 @@ internal sealed class WatchPartyPanelForm : Form
             return;
         }
 
+        _adminTabs.TabPages.Cast<TabPage>().ToList().ForEach(page => page.Dispose());
         _adminTabs.TabPages.Clear();
+        // A newer build or a lost owner role makes this one stale; it then stops adding tabs.
+        var build = ++_tabsBuild;
         // Made visible before the first await so the area shows while the pages load.
         _adminTabs.Visible = true;
 
@@ -403,6 +408,12 @@ internal sealed class WatchPartyPanelForm : Form
                 // own target.
                 fallback.Controls.Add(ActionButton("Open In Browser", (_, _) => OpenUrl(url)));
                 container.Controls.Add(fallback);
+            }
+
+            if (!_isOwner || build != _tabsBuild)
+            {
+                tab.Dispose();
+                return;
             }
 
             // Added only after its content is settled, either a loaded browser or the fallback.

@@ -156,6 +156,7 @@ public sealed class PanelTests : IDisposable
 
         Assert.Equal(5, Tabs.TabPages.Count);
         Assert.DoesNotContain(oldTab, Tabs.TabPages.Cast<TabPage>());
+        Assert.True(oldTab.IsDisposed);
         var chat = Tabs.TabPages[2];
         var fallback = All(chat).OfType<FlowLayoutPanel>().Single().Controls.Cast<Control>().Select(c => c.Text);
         var reason = Record.Exception(() => new Uri($"{badBase}/telewatch/#chat")).Message;
@@ -168,6 +169,7 @@ public sealed class PanelTests : IDisposable
     public void SignOut_EmptiesThePasswordKeepsTheEmailAndClosesTheTabs()
     {
         SignIn("owner@watch.test", "S3cret pass");
+        var tab = Tabs.TabPages[0];
         Click("Sign Out");
 
         Assert.Equal(string.Empty, Field<TextBox>("_ownerPass").Text);
@@ -175,6 +177,7 @@ public sealed class PanelTests : IDisposable
         Assert.Equal("Role: USER", Field<Label>("_roleLabel").Text);
         Assert.False(Tabs.Visible);
         Assert.Empty(Tabs.TabPages);
+        Assert.True(tab.IsDisposed);
         Assert.Equal("Owner login required to unlock in-panel live admin controls.", Field<FlowLayoutPanel>("_adminActions").Controls.Cast<Control>().Single().Text);
         Assert.Equal("Signed out.", Status.Text);
     }
